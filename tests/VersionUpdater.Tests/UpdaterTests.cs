@@ -114,10 +114,10 @@ namespace VersionUpdater.Tests
             var output = Capture(() => AssemblyUpdater.UpdateVersion(root, "2.3.4.5"));
 
             Assert.Contains($"load XML[{broken}] err:", output);
-            var text = File.ReadAllText(plist);
+            var text = File.ReadAllText(plist).Replace("\r\n", "\n");
             Assert.Contains("<string>App</string>", text);
-            Assert.Contains("<key>CFBundleVersion</key>\n    <string>2.3.4</string>", text.Replace("\r\n", "\n"));
-            Assert.Contains("<key>CFBundleShortVersionString</key>\n    <string>2.3.4</string>", text.Replace("\r\n", "\n"));
+            Assert.Contains("<key>CFBundleVersion</key>\n    <string>2.3.4</string>", text);
+            Assert.Contains("<key>CFBundleShortVersionString</key>\n    <string>2.3.4</string>", text);
         }
 
         [Fact]
