@@ -15,8 +15,9 @@ namespace VersionUpdater
     {
         public static void UpdateVersion(string folder, string version)
         {
-            // This outer catch only prints the failure. Any exception ends every later step, so
-            // one broken manifest or csproj leaves the rest of the tree unstamped.
+            // This outer catch prints the failure and rethrows it, so the run ends in an error. Any
+            // exception ends every later step, so one broken manifest or csproj leaves the rest of
+            // the tree unstamped.
             try
             {
                 //取得assemblyinfo.cs
@@ -123,10 +124,13 @@ namespace VersionUpdater
                         if (rootEle != null && rootEle.Attributes != null)
                         {
                             var newVersion = Version.Parse(version);
-                            // This throws NullReferenceException when the manifest lacks the
-                            // attribute. The outer catch then stops all remaining steps.
-                            rootEle.Attributes["android:versionCode"].Value = newVersion.Revision.ToString();
-                            rootEle.Attributes["android:versionName"].Value = version;
+                            // An attribute the manifest lacks is not added. A version without a
+                            // revision keeps the existing versionCode.
+                            if (newVersion.Revision >= 0)
+                            {
+                                rootEle.Attributes["android:versionCode"]?.Value = newVersion.Revision.ToString();
+                            }
+                            rootEle.Attributes["android:versionName"]?.Value = version;
                         }
                         androidManifest.Save(file);
                     }
@@ -184,6 +188,7 @@ namespace VersionUpdater
             catch (Exception e)
             {
                 Console.WriteLine(e.Message + e.StackTrace);
+                throw;
             }
         }
 
@@ -286,7 +291,7 @@ namespace VersionUpdater
                 }
 
                 var newVersion = Version.Parse(version);
-                dict.ChildNodes[index].InnerText = string.Format("{0}.{1}.{2}", newVersion.Major, newVersion.Minor, newVersion.Build);
+                dict.ChildNodes[index].InnerText = string.Format("{0}.{1}.{2}", newVersion.Major, newVersion.Minor, Math.Max(newVersion.Build, 0));
             }
         }
     }

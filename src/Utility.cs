@@ -9,9 +9,8 @@ namespace VersionUpdater
             var startIndex = old.IndexOf("\"", 0, StringComparison.Ordinal);
             var endIndex = old.IndexOf("\"", startIndex + 1, StringComparison.Ordinal);
             var result = old;
-            // With no quotes, startIndex and endIndex are both -1 and the line is returned
-            // unchanged.
-            if (endIndex != startIndex)
+            // With no quotes, or only one, endIndex is -1 and the line is returned unchanged.
+            if (endIndex > startIndex)
             {
                 result = old.Substring(0, startIndex + 1) + des + old.Substring(endIndex);
             }

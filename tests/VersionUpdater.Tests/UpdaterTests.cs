@@ -94,12 +94,21 @@ namespace VersionUpdater.Tests
         {
             var manifest = Write("App/Properties/AndroidManifest.xml",
                 "<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\" android:versionCode=\"1\" android:versionName=\"1.0\" />");
+            var noCode = Write("Lib/Properties/AndroidManifest.xml",
+                "<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\" android:versionName=\"1.0\" />");
 
             AssemblyUpdater.UpdateVersion(root, "2.3.4.5");
 
             var text = File.ReadAllText(manifest);
             Assert.Contains("android:versionCode=\"5\"", text);
             Assert.Contains("android:versionName=\"2.3.4.5\"", text);
+            Assert.Contains("android:versionName=\"2.3.4.5\"", File.ReadAllText(noCode));
+
+            AssemblyUpdater.UpdateVersion(root, "2.3.6");
+
+            text = File.ReadAllText(manifest);
+            Assert.Contains("android:versionCode=\"5\"", text);
+            Assert.Contains("android:versionName=\"2.3.6\"", text);
         }
 
         [Fact]
@@ -158,6 +167,7 @@ namespace VersionUpdater.Tests
         {
             Assert.Equal("a(\"new\", \"b\")", Utility.GetStr("a(\"old\", \"b\")", "new"));
             Assert.Equal("no quotes", Utility.GetStr("no quotes", "new"));
+            Assert.Equal("a(\"old)", Utility.GetStr("a(\"old)", "new"));
         }
     }
 }
