@@ -93,13 +93,13 @@ namespace VersionUpdater
 
                         //修改文件内容
                         using (
-                            var streamWriter = new FileStream(fileName, FileMode.Create, FileAccess.Write)
+                            var fs = new FileStream(fileName, FileMode.Create, FileAccess.Write)
                             )
                         {
                             // The file is written back as UTF-8 with a byte order mark, whatever
                             // encoding it had before. Line endings become Environment.NewLine
                             // because AppendLine is used.
-                            using (var sw = new StreamWriter(streamWriter, Encoding.UTF8))
+                            using (var sw = new StreamWriter(fs, Encoding.UTF8))
                             {
                                 sw.Write(assemblyStr);
                             }
@@ -138,9 +138,9 @@ namespace VersionUpdater
                 }
 
                 //取得Info.plist
-                var IOSInfoFiles = Directory.GetFiles(folder, "Info.plist", SearchOption.AllDirectories);
+                var iosInfoFiles = Directory.GetFiles(folder, "Info.plist", SearchOption.AllDirectories);
 
-                foreach (var file in IOSInfoFiles)
+                foreach (var file in iosInfoFiles)
                 {
                     // Unlike the manifests, a plist failure is reported per file and the loop
                     // moves on to the next file.
@@ -169,21 +169,21 @@ namespace VersionUpdater
                 }
 
                 //取得Core.csproj
-                var CoreProjectFile = Directory.GetFiles(folder, "*.Core.csproj", SearchOption.AllDirectories);
+                var coreProjectFiles = Directory.GetFiles(folder, "*.Core.csproj", SearchOption.AllDirectories);
                 // Every PropertyGroup is checked, but AssemblyVersion and Version are only
                 // overwritten when they already exist. No element is added here.
-                UpdateFileVersion(version, CoreProjectFile);
+                UpdateFileVersion(version, coreProjectFiles);
 
                 //取得Management.csproj
-                var ManagementProjectFile = Directory.GetFiles(folder, "*.Management.csproj", SearchOption.AllDirectories);
-                UpdateFileVersion(version, ManagementProjectFile);
+                var managementProjectFiles = Directory.GetFiles(folder, "*.Management.csproj", SearchOption.AllDirectories);
+                UpdateFileVersion(version, managementProjectFiles);
 
                 //取得所有标准类库及可执行程序
-                var allStandandProject = Directory.GetFiles(folder, "*.csproj", SearchOption.AllDirectories);
+                var allStandardProjects = Directory.GetFiles(folder, "*.csproj", SearchOption.AllDirectories);
                 // The "*.csproj" pattern also matches the Core and Management projects handled
                 // above. Those get a second pass here, which only acts when they target
                 // netstandard.
-                UpdateStandardProjectVersion(version, allStandandProject);
+                UpdateStandardProjectVersion(version, allStandardProjects);
             }
             catch (Exception e)
             {
@@ -202,9 +202,9 @@ namespace VersionUpdater
             {
                 if (File.Exists(file))
                 {
-                    var coreProject = new XmlDocument();
-                    coreProject.Load(file);
-                    var projectNode = coreProject.SelectSingleNode("Project");
+                    var projectDoc = new XmlDocument();
+                    projectDoc.Load(file);
+                    var projectNode = projectDoc.SelectSingleNode("Project");
                     if (projectNode != null)
                     {
                         var propertyNodeList = projectNode.SelectNodes("PropertyGroup");
@@ -225,7 +225,7 @@ namespace VersionUpdater
                             }
                         }
                     }
-                    coreProject.Save(file);
+                    projectDoc.Save(file);
                 }
             }
         }
