@@ -42,7 +42,7 @@ namespace VersionUpdater
             // When any check fails, the program does nothing and prints nothing. A missing folder
             // and an unparsable version look the same from outside.
             if (!string.IsNullOrEmpty(workDirectory) && !string.IsNullOrEmpty(version) && Directory.Exists(workDirectory) &&
-                Version.TryParse(version, out var result))
+                Version.TryParse(version, out _))
             {
                 AssemblyUpdater.UpdateVersion(workDirectory, version);
                 Console.WriteLine("Assembly versions updated.");
